@@ -190,7 +190,7 @@ public static class SetupEngine
         {
             // Writes machine-wide associations only when running as an administrator; otherwise
             // they go to the current user.
-            WindowsShellRegistrar.RegisterFileAssociation(exePath, registerHandler: true, machineWide: IsAdministrator());
+            WindowsShellRegistrar.RegisterFileAssociation(exePath, forceSetProgIdValue: true, alsoWriteMachineIfAdmin: IsAdministrator());
             if (launchSystemPrompt && !WindowsShellRegistrar.IsRpdfRegisteredDefaultForPdf())
                 WindowsShellRegistrar.TryLaunchSystemDefaultAppsPrompt();
         }

@@ -198,7 +198,7 @@ public static partial class PdfContentExtractor
         {
             // A null result with bytes left over means an unreadable token; the loop keeps going
             // so one bad token does not end the page, and stops only at end of input.
-            PdfObject obj = lexer.ReadObject(expectedType: null, allowOperators: true);
+            PdfObject obj = lexer.ReadObject(resolveStreamLength: null, contentStreamMode: true);
             if (obj is null)
             {
                 if (lexer.Position >= lexer.Length) break;

@@ -111,7 +111,7 @@ public sealed partial class WinRtPdfDocument : IDisposable
 // 🔌 Windows Runtime (WinRT) COM 互操作二进制桥接内核 (零外部 NuGet 依赖)
 // ============================================================================
 
-internal static class WinRtPdfInterop
+internal static partial class WinRtPdfInterop
 {
     // ----------------- combase / shlwapi / shcore -----------------
 
