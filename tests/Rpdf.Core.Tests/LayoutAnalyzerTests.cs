@@ -64,6 +64,24 @@ public sealed class LayoutAnalyzerTests
     }
 
     [Fact]
+    public void Analyze_RuledGridDrawnWithMoveAndLineBecomesTable()
+    {
+        var parser = PdfDocumentParser.Parse(PdfBuilder.SinglePage(
+            "0.5 w 70 735 m 400 735 l S 70 715 m 400 715 l S 70 695 m 400 695 l S 70 675 m 400 675 l S " +
+            "70 675 m 70 735 l S 235 675 m 235 735 l S 400 675 m 400 735 l S " +
+            "BT /F1 10 Tf 80 720 Td (City) Tj 165 0 Td (Sales) Tj -165 -20 Td (Beijing) Tj 165 0 Td (120) Tj " +
+            "-165 -20 Td (Shanghai) Tj 165 0 Td (95) Tj ET"));
+
+        var lines = PdfContentExtractor.ExtractPage(parser, parser.Pages[0]).Lines;
+        Assert.Equal((4, 3), (lines.Count(l => l.IsHorizontal), lines.Count(l => l.IsVertical)));
+
+        var table = Assert.IsType<TableBlock>(Assert.Single(PdfLayoutAnalyzer.Analyze(parser).Pages[0].Blocks));
+        Assert.Equal(new[] { 165.0, 165.0 }, table.ColumnWidthsPt);
+        Assert.Equal(new[] { "City|Sales", "Beijing|120", "Shanghai|95" },
+            table.Rows.Select(r => string.Join("|", r.Cells.Select(c => Text(c.Paragraphs[0])))));
+    }
+
+    [Fact]
     public void Analyze_EmptyPageGetsNote()
     {
         var note = Assert.IsType<ParagraphBlock>(Assert.Single(Blocks("")));

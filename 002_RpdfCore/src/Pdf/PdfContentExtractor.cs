@@ -413,7 +413,6 @@ public static partial class PdfContentExtractor
                     {
                         currentPathX = operands[^2].AsDouble();
                         currentPathY = operands[^1].AsDouble();
-                        pathPoints.Add((currentPathX, currentPathY));
                     }
                     break;
 
@@ -422,8 +421,7 @@ public static partial class PdfContentExtractor
                     {
                         double lx = operands[^2].AsDouble(), ly = operands[^1].AsDouble();
                         // Each segment is stored as its own pair of points, so the stroke pass can
-                        // walk the list two at a time; m alone adds one point, which can shift
-                        // that pairing.
+                        // walk the list two at a time; m only moves the current point.
                         pathPoints.Add((currentPathX, currentPathY));
                         pathPoints.Add((lx, ly));
                         currentPathX = lx;
