@@ -323,7 +323,7 @@ typedef struct { Obj base; Rect mediaBox; } PageDimensions;
 
 static HRESULT dims_get_media_box(PageDimensions *d, Rect *rect) { *rect = d->mediaBox; return S_OK; }
 
-typedef struct { Obj base; uint32_t width, height; GUID encoder; } RenderOptions;
+typedef struct { Obj base; uint32_t width; GUID encoder; } RenderOptions;
 
 static HRESULT options_put_width(RenderOptions *o, uint32_t value) { o->width = value; return S_OK; }
 static HRESULT options_put_encoder(RenderOptions *o, GUID value) { o->encoder = value; return S_OK; }
@@ -386,14 +386,15 @@ static cairo_status_t png_to_stream(void *stream, const unsigned char *data, uns
     return VCALL(stream, 4, WriteFn)(stream, data, length, NULL) < 0 ? CAIRO_STATUS_WRITE_ERROR : CAIRO_STATUS_SUCCESS;
 }
 
-/* Renders on white at the options' size (a missing side follows the page's aspect) as PNG. */
+/* Renders on white as PNG, DestinationWidth wide (else the page's width in DIPs), the height
+ * following the page's aspect. */
 static HRESULT render_png(PdfPage *p, void *randomAccessStream, RenderOptions *options)
 {
-    if (options && !guid_eq(&options->encoder, &PngEncoderId)) return E_NOTIMPL;
+    if (!guid_eq(&options->encoder, &PngEncoderId)) return E_NOTIMPL;
     double w, h;
     poppler_page_get_size(p->page, &w, &h);
-    double width = options && options->width ? options->width : w * DipsPerPoint;
-    double height = options && options->height ? options->height : width * h / w;
+    double width = options->width ? options->width : w * DipsPerPoint;
+    double height = width * h / w;
     int pw = (int)(width + 0.5), ph = (int)(height + 0.5);
     if (pw < 1) pw = 1;
     if (ph < 1) ph = 1;
@@ -416,7 +417,7 @@ static HRESULT render_png(PdfPage *p, void *randomAccessStream, RenderOptions *o
 
 static HRESULT page_render_with_options(PdfPage *p, void *randomAccessStream, RenderOptions *options, void **action)
 {
-    if (!randomAccessStream || !action) return E_POINTER;
+    if (!randomAccessStream || !options || !action) return E_POINTER;
     AsyncOp *op = async_finished(1, NULL, render_png(p, randomAccessStream, options));
     if (!op) return E_OUTOFMEMORY;
     *action = op;
