@@ -40,14 +40,18 @@ public sealed class ContentExtractorTests
     public void ExtractPage_PositionsTextUnderCmTmTdAndTj()
     {
         var spans = Extract(PdfBuilder.SinglePage(
-            "q 2 0 0 2 10 20 cm BT /F1 10 Tf 1 0 0 1 30 40 Tm [(A) -1000 (B)] TJ 5 -20 Td (C) Tj ET Q")).TextSpans;
+            "q 2 0 0 2 10 20 cm BT /F1 10 Tf 1 0 0 1 30 40 Tm [(A) -1000 (B)] TJ 5 -20 Td (C) Tj ET Q " +
+            "BT /F1 10 Tf 3 Tw 100 100 Td (A B) Tj (D) Tj ET")).TextSpans;
 
-        Assert.Equal(3, spans.Count);
+        Assert.Equal(5, spans.Count);
         // A at (30,40) in text space, (70,100) on the page; Helvetica without widths advances 500
         // units, so B starts 5 + 10 text units on; C's line starts at (35,20).
         Assert.Equal((70.0, 692.0, 20.0), (spans[0].X, spans[0].Y, spans[0].FontSize));
         Assert.Equal((100.0, 692.0), (spans[1].X, spans[1].Y));
         Assert.Equal((80.0, 732.0), (spans[2].X, spans[2].Y));
+        // Word spacing widens the space in "A B" by 3 units: 15 + 3 wide, so D starts at 118.
+        Assert.Equal((100.0, 18.0), (spans[3].X, spans[3].Width));
+        Assert.Equal(118.0, spans[4].X);
     }
 
     [Fact]

@@ -100,4 +100,19 @@ public sealed class DocumentParserTests
         var page = Assert.Single(parser.Pages);
         Assert.Equal("Recovered", Assert.Single(PdfContentExtractor.ExtractPage(parser, page).TextSpans).Text);
     }
+
+    [Fact]
+    public void Parse_StreamLengthPastTheDataFallsBackToEndstream()
+    {
+        var pdf = PdfBuilder.Build("",
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+            "<< /Length 2147483600 >>\nstream\nBT /F1 12 Tf 10 50 Td (Body) Tj ET\nendstream",
+            PdfBuilder.HelveticaFont);
+
+        var parser = PdfDocumentParser.Parse(pdf);
+
+        Assert.Equal("Body", Assert.Single(PdfContentExtractor.ExtractPage(parser, parser.Pages[0]).TextSpans).Text);
+    }
 }

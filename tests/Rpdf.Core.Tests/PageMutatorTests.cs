@@ -37,4 +37,26 @@ public sealed class PageMutatorTests
             PdfPageMutator.DeleteAndRotatePages(ThreePages, new HashSet<int> { 0, 1, 2 }));
         Assert.Contains("至少需要保留 1 页", ex.Message);
     }
+
+    [Fact]
+    public void DeleteAndRotatePages_LinksPointAtKeptPagesAndDeletedPagesStayOut()
+    {
+        // Page 1 links forward to page 3, page 3 links back to page 2, which is deleted.
+        var pdf = PdfBuilder.Build("",
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 /MediaBox [0 0 300 300] >>",
+            "<< /Type /Page /Parent 2 0 R /Annots [<< /Subtype /Link /Dest [5 0 R /Fit] >>] >>",
+            "<< /Type /Page /Parent 2 0 R /Contents 6 0 R >>",
+            "<< /Type /Page /Parent 2 0 R /Annots [<< /Subtype /Link /Dest [4 0 R /Fit] >>] >>",
+            PdfBuilder.Stream("", "BT (Deleted) Tj ET"));
+
+        var output = PdfPageMutator.DeleteAndRotatePages(pdf, new HashSet<int> { 1 });
+
+        Assert.DoesNotContain("Deleted", System.Text.Encoding.Latin1.GetString(output));
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Count(System.Text.Encoding.Latin1.GetString(output), @"/Type /Page\b"));
+        var parser = PdfDocumentParser.Parse(output);
+        PdfObject Target(int page) => ((PdfArray)((PdfDict)((PdfArray)parser.Pages[page].Dict.Get("Annots")!)[0]).Get("Dest")!)[0];
+        Assert.Equal(parser.Pages[1].PageRef, Target(0));
+        Assert.True(parser.Resolve(Target(1)) is null or PdfNull);
+    }
 }

@@ -37,27 +37,36 @@ public sealed class PdfWriterTests
     }
 
     [Fact]
-    public void WriteToBytes_PngWithAlphaGetsSoftMask()
+    public void WriteToBytes_PngWithAlphaGetsSoftMaskAndJpegKeepsItsColourSpace()
     {
-        // 2x2 RGBA PNG, rows filtered None and Up, CRCs left zero (the writer does not check them).
-        byte[] scanlines = [0, 255, 0, 0, 128, 0, 0, 255, 64, 2, 0, 0, 0, 127, 0, 0, 0, 191];
-        using var png = new MemoryStream();
-        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        void Chunk(string type, byte[] data)
+        // 2x2 RGBA PNGs, CRCs left zero (the writer does not check them). The first has its rows
+        // filtered None and Up; the second is Adam7-interlaced (passes 1, 6 and 7), which the
+        // writer leaves out rather than reading its passes as rows.
+        static byte[] Png(byte interlace, byte[] scanlines)
         {
-            var len = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(len, data.Length);
-            png.Write(len);
-            png.Write(System.Text.Encoding.ASCII.GetBytes(type));
-            png.Write(data);
-            png.Write(new byte[4]);
+            using var png = new MemoryStream();
+            png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+            void Chunk(string type, byte[] data)
+            {
+                var len = new byte[4];
+                BinaryPrimitives.WriteInt32BigEndian(len, data.Length);
+                png.Write(len);
+                png.Write(System.Text.Encoding.ASCII.GetBytes(type));
+                png.Write(data);
+                png.Write(new byte[4]);
+            }
+            Chunk("IHDR", [0, 0, 0, 2, 0, 0, 0, 2, 8, 6, 0, 0, interlace]);
+            Chunk("IDAT", PdfStreamCodec.FlateEncode(scanlines));
+            Chunk("IEND", []);
+            return png.ToArray();
         }
-        Chunk("IHDR", [0, 0, 0, 2, 0, 0, 0, 2, 8, 6, 0, 0, 0]);
-        Chunk("IDAT", PdfStreamCodec.FlateEncode(scanlines));
-        Chunk("IEND", []);
+        // SOI, then a baseline frame header: 8-bit, 2x2, four components (CMYK).
+        byte[] cmykJpeg = [0xFF, 0xD8, 0xFF, 0xC0, 0, 20, 8, 0, 2, 0, 2, 4, 1, 0x11, 0, 2, 0x11, 0, 3, 0x11, 0, 4, 0x11, 0, 0xFF, 0xD9];
         var doc = new EditableDocument();
         var page = new EditablePage();
-        page.Blocks.Add(new ImageBlock { ImageBytes = png.ToArray(), WidthPt = 200, HeightPt = 100 });
+        page.Blocks.Add(new ImageBlock { ImageBytes = Png(0, [0, 255, 0, 0, 128, 0, 0, 255, 64, 2, 0, 0, 0, 127, 0, 0, 0, 191]), WidthPt = 200, HeightPt = 100 });
+        page.Blocks.Add(new ImageBlock { ImageBytes = cmykJpeg, WidthPt = 50, HeightPt = 50 });
+        page.Blocks.Add(new ImageBlock { ImageBytes = Png(1, [0, 255, 0, 0, 128, 0, 0, 255, 0, 64, 0, 0, 0, 0, 255, 0, 0, 0, 255]), WidthPt = 50, HeightPt = 50 });
         doc.Pages.Add(page);
 
         var parser = PdfDocumentParser.Parse(PdfWriter.WriteToBytes(doc));
@@ -68,7 +77,10 @@ public sealed class PdfWriterTests
         var mask = Assert.IsType<PdfStream>(parser.Resolve(image.Dict.Get("SMask")));
         Assert.Equal("DeviceGray", mask.Dict.GetName("ColorSpace"));
         Assert.Equal(new byte[] { 128, 64, 255, 255 }, parser.DecodeStream(mask));
-        var drawn = PdfContentExtractor.ExtractPage(parser, parser.Pages[0]).Images.Single();
-        Assert.Equal((200.0, 100.0), (drawn.WidthPt, drawn.HeightPt));
+        Assert.Equal("DeviceCMYK", ((PdfStream)parser.Resolve(xobjects.Get("Im2"))!).Dict.GetName("ColorSpace"));
+        Assert.Equal(2, xobjects.Entries.Count);
+        var drawn = PdfContentExtractor.ExtractPage(parser, parser.Pages[0]).Images;
+        Assert.Equal((200.0, 100.0), (drawn[0].WidthPt, drawn[0].HeightPt));
+        Assert.Equal(2, drawn.Count);
     }
 }

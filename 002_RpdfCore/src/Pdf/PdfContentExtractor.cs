@@ -177,12 +177,16 @@ public static partial class PdfContentExtractor
         PdfDict resources,
         Dictionary<string, PdfFontInfo> fonts,
         Matrix2D initialCtm,
-        ExtractContext ctx)
+        ExtractContext ctx,
+        GraphicsState? inheritedState = null)
     {
         var lexer = new PdfLexer(contentBytes, 0);
         var operands = new List<PdfObject>(16);
         var gsStack = new Stack<GraphicsState>();
-        var gs = new GraphicsState { Ctm = initialCtm };
+        // A form starts from the state in force where it is drawn (colour, text state), with its
+        // own matrix.
+        var gs = inheritedState?.Clone() ?? new GraphicsState();
+        gs.Ctm = initialCtm;
 
         // Text object state
         Matrix2D tm = Matrix2D.Identity;   // text matrix
@@ -469,7 +473,7 @@ public static partial class PdfContentExtractor
                 // ── XObject invocation ────────────────────────────────────
                 case "Do":
                     if (operands.Count >= 1 && operands[^1] is PdfName xoName)
-                        InvokeXObject(xoName.Value, resources, gs.Ctm, ctx);
+                        InvokeXObject(xoName.Value, resources, gs.Ctm, ctx, gs);
                     break;
             }
 
@@ -501,6 +505,9 @@ public static partial class PdfContentExtractor
         // character spacing
         if (text.Length > 0)
             advancement += gs.CharSpace * text.Length * scale;
+        // word spacing: added for each single-byte code 32, as in PDF spec 9.3.3
+        if (!font.IsTwoByte)
+            advancement += gs.WordSpace * ps.RawBytes.Count(b => b == 32) * scale;
 
 
         // Whitespace-only strings, non-breaking spaces included, produce no span but still move
@@ -610,7 +617,7 @@ public static partial class PdfContentExtractor
 
     // ─── XObject handling ─────────────────────────────────────────────────────
 
-    private static void InvokeXObject(string name, PdfDict resources, Matrix2D ctm, ExtractContext ctx)
+    private static void InvokeXObject(string name, PdfDict resources, Matrix2D ctm, ExtractContext ctx, GraphicsState gs)
     {
         if (ctx.Doc.Resolve(resources.Get("XObject")) is not PdfDict xobjects)
             return;
@@ -642,7 +649,7 @@ public static partial class PdfContentExtractor
                 var formResources = ctx.Doc.Resolve(xobj.Dict.Get("Resources")) as PdfDict ?? resources;
                 var formFonts = BuildFontCache(ctx.Doc, formResources);
                 byte[] formBytes = ctx.Doc.DecodeStream(xobj);
-                ProcessContentStream(formBytes, formResources, formFonts, innerCtm, ctx);
+                ProcessContentStream(formBytes, formResources, formFonts, innerCtm, ctx, gs);
             }
             finally
             {
@@ -684,7 +691,7 @@ public static partial class PdfContentExtractor
             {
                 X = x, Y = y, WidthPt = w, HeightPt = h,
                 PixelWidth = width, PixelHeight = height,
-                ImageBytes = stm.RawData,   // raw bytes before filter decoding
+                ImageBytes = ctx.Doc.DecodeStream(stm),   // filters before DCT undone; DCT passes through
                 MimeType = "image/jpeg"
             });
             return;

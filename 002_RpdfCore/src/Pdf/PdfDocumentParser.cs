@@ -256,8 +256,8 @@ public sealed class PdfDocumentParser
     }
 
     /// <summary>
-    /// Recovery mode: records every "N G obj" line start as that object's offset and keeps the last
-    /// trailer that has a Root.
+    /// Recovery mode: records the last "N G obj" line start of each object as its offset and keeps
+    /// the last trailer that has a Root.
     /// </summary>
     private void LinearScanObjects()
     {
@@ -272,9 +272,9 @@ public sealed class PdfDocumentParser
                 if (parts.Length >= 3 && parts[2] == "obj" &&
                     int.TryParse(parts[0], out int num) && int.TryParse(parts[1], out _))
                 {
-                    // TryAdd keeps the first occurrence, so a later redefinition of the same
-                    // number is ignored in this mode.
-                    _objectOffsets.TryAdd(num, tokStart);
+                    // The last occurrence wins, so an incremental update's redefinition of the
+                    // same number replaces the older one.
+                    _objectOffsets[num] = tokStart;
                 }
             }
             else if (line.StartsWith("trailer", StringComparison.Ordinal))

@@ -206,9 +206,15 @@ public static class PdfFontDecoder
                 {
                     string start = tokens[i++];
                     string end = tokens[i++];
-                    // Bad start or end codes drop just that range; the loop goes on at the next
-                    // token.
-                    if (!TryParseHexCode(start, out int startCode) || !TryParseHexCode(end, out int endCode)) continue;
+                    // Bad start or end codes drop just that range; its destination, one token or an
+                    // array, is skipped too, and the loop goes on at the next range.
+                    if (!TryParseHexCode(start, out int startCode) || !TryParseHexCode(end, out int endCode))
+                    {
+                        if (i < tokens.Count && tokens[i] == "[")
+                            while (i < tokens.Count && tokens[i] != "]") i++;
+                        i++;
+                        continue;
+                    }
                     if (i < tokens.Count && tokens[i] == "[")
                     {
                         i++;

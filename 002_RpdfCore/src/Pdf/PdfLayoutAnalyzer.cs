@@ -279,7 +279,7 @@ public static class PdfLayoutAnalyzer
                 // width, capped at 8 pt. A span straddling a rule therefore lands in the column it
                 // starts in, not in both.
                 var cellSpans = allSpans
-                    .Where(s => s.Y >= yTop && s.Y <= yBot && (s.X + Math.Min(s.Width * 0.3, 8)) >= xLeft && (s.X + Math.Min(s.Width * 0.3, 8)) <= xRight)
+                    .Where(s => !string.IsNullOrWhiteSpace(s.Text) && s.Y >= yTop && s.Y <= yBot && (s.X + Math.Min(s.Width * 0.3, 8)) >= xLeft && (s.X + Math.Min(s.Width * 0.3, 8)) <= xRight)
                     .OrderBy(s => s.Y).ThenBy(s => s.X).ToList();
 
                 var cell = new TableCellData();

@@ -207,7 +207,7 @@ public sealed class PdfLexer
 
             // The declared length is used only when it fits inside the data. Otherwise the body is
             // found by scanning for "endstream".
-            if (length != null && length.Value >= 0 && start + length.Value <= _data.Length)
+            if (length != null && length.Value >= 0 && length.Value <= _data.Length - start)
             {
                 var data = new byte[length.Value];
                 Buffer.BlockCopy(_data, start, data, 0, length.Value);

@@ -48,11 +48,20 @@ public static class PdfPageMutator
             return newId;
         }
 
+        // Every kept page has its new id before anything is cloned, so a link to a later page
+        // points at that page. Deleted pages all map to one null object, so a link to one copies
+        // neither it nor the old page tree.
+        foreach (var page in remaining)
+            if (page.PageRef.ObjNum > 0) refMap[page.PageRef.ObjNum] = nextObjId++;
+        var nullId = nextObjId++;
+        serializedQueue.Add((nullId, PdfNull.Instance));
+        foreach (var page in parser.Pages.Except(remaining))
+            if (page.PageRef.ObjNum > 0) refMap[page.PageRef.ObjNum] = nullId;
+
         var newPageRefs = new List<PdfObject>();
         foreach (var page in remaining)
         {
-            var newPageId = nextObjId++;
-            if (page.PageRef.ObjNum > 0) refMap[page.PageRef.ObjNum] = newPageId;
+            var newPageId = page.PageRef.ObjNum > 0 ? refMap[page.PageRef.ObjNum] : nextObjId++;
 
             var pageDict = new PdfDict();
             foreach (var kv in page.Dict.Entries)

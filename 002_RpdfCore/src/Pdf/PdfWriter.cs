@@ -235,7 +235,7 @@ public static class PdfWriter
         descDict.Set("Type", new PdfName("FontDescriptor"));
         // A subset font's name needs a six-letter tag followed by +. The same tag is used for both
         // fonts, and they differ only by PostScript name.
-        descDict.Set("FontName", new PdfName("RPAA+" + font.FontPostScriptName));
+        descDict.Set("FontName", new PdfName("RPAAAA+" + font.FontPostScriptName));
         descDict.Set("Flags", new PdfInt(32));
         descDict.Set("FontBBox", new PdfArray(new List<PdfObject>
         {
@@ -270,7 +270,7 @@ public static class PdfWriter
         var cidFontDict = new PdfDict();
         cidFontDict.Set("Type", new PdfName("Font"));
         cidFontDict.Set("Subtype", new PdfName("CIDFontType2"));
-        cidFontDict.Set("BaseFont", new PdfName("RPAA+" + font.FontPostScriptName));
+        cidFontDict.Set("BaseFont", new PdfName("RPAAAA+" + font.FontPostScriptName));
         cidFontDict.Set("CIDSystemInfo", cidSysDict);
         cidFontDict.Set("FontDescriptor", new PdfRef(fontDescriptorId, 0));
         cidFontDict.Set("DW", new PdfInt(1000));
@@ -286,7 +286,7 @@ public static class PdfWriter
         var type0Dict = new PdfDict();
         type0Dict.Set("Type", new PdfName("Font"));
         type0Dict.Set("Subtype", new PdfName("Type0"));
-        type0Dict.Set("BaseFont", new PdfName("RPAA+" + font.FontPostScriptName));
+        type0Dict.Set("BaseFont", new PdfName("RPAAAA+" + font.FontPostScriptName));
         type0Dict.Set("Encoding", new PdfName("Identity-H"));
         type0Dict.Set("DescendantFonts", new PdfArray(new List<PdfObject> { new PdfRef(descFontId, 0) }));
         type0Dict.Set("ToUnicode", new PdfRef(toUnicodeId, 0));
@@ -754,7 +754,8 @@ public static class PdfWriter
         else if (data[0] == 0xFF && data[1] == 0xD8)
         {
             // JPEG data is embedded unchanged under DCTDecode. Only its size and component count
-            // are read, so one component maps to DeviceGray and anything else to DeviceRGB.
+            // are read, so one component maps to DeviceGray, four to DeviceCMYK and anything else
+            // to DeviceRGB.
             if (TryReadJpegSize(data, out int jw, out int jh, out int comps))
             {
                 return new EmbeddedImageRef
@@ -762,7 +763,7 @@ public static class PdfWriter
                     PdfName = pdfName,
                     PixelWidth = jw,
                     PixelHeight = jh,
-                    ColorSpace = comps == 1 ? "DeviceGray" : "DeviceRGB",
+                    ColorSpace = comps switch { 1 => "DeviceGray", 4 => "DeviceCMYK", _ => "DeviceRGB" },
                     Filter = "DCTDecode",
                     RawStreamData = data,
                     AlphaStreamData = null
@@ -814,6 +815,7 @@ public static class PdfWriter
         int p = 8;
         byte colorType = 2;
         byte bitDepth = 8;
+        byte interlace = 0;
         byte[]? palette = null;
 
         using var idat = new MemoryStream();
@@ -832,6 +834,7 @@ public static class PdfWriter
                 height = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(dataOffset + 4, 4));
                 bitDepth = png[dataOffset + 8];
                 colorType = png[dataOffset + 9];
+                interlace = png[dataOffset + 12];
             }
             else if (typeStr == "PLTE")
             {
@@ -852,8 +855,9 @@ public static class PdfWriter
 
         if (width <= 0 || height <= 0) return false;
         // Only 8 bits per sample is handled. At 8 bits each sample is one byte, and both the
-        // unfilter and the pixel loops below depend on that.
-        if (bitDepth != 8 || idat.Length == 0) return false;
+        // unfilter and the pixel loops below depend on that. They also read the scanlines in
+        // order, so an Adam7-interlaced image, stored as seven passes, is not handled either.
+        if (bitDepth != 8 || interlace != 0 || idat.Length == 0) return false;
 
         int bpp = colorType switch
         {

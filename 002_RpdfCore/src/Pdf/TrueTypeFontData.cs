@@ -170,8 +170,9 @@ public sealed class TrueTypeFontData
                 queue.Enqueue(gid);
 
             // When several code points map to one GID, the first one seen supplies the Unicode
-            // text.
-            if (!gidToUnicode.ContainsKey(gid))
+            // text, unless it only fell back to that glyph and the font maps this one itself.
+            if (!gidToUnicode.TryGetValue(gid, out var seen)
+                || (UnicodeToGid.ContainsKey(cp) && !UnicodeToGid.ContainsKey(char.ConvertToUtf32(seen, 0))))
                 gidToUnicode[gid] = char.ConvertFromUtf32(cp);
         }
 
