@@ -232,8 +232,31 @@ public static class SetupEngine
 
         if (Directory.Exists(installDir))
         {
-            // 尝试删除整个目录；如果自身正在运行则无法删除自身，交给关联的外部进程清理
+            // 只删除安装时写入的文件（payload.zip 的条目、卸载程序与关联 XML），目录清空后才删除；
+            // 用户放在同一目录中的其他文件保留。如果自身正在运行则无法删除自身，交给关联的外部进程清理
             string? selfPath = Environment.ProcessPath;
+            var installedFiles = new List<string> { "RpdfUninstall.exe", "DefaultAppAssociations.xml" };
+            var asm = System.Reflection.Assembly.GetExecutingAssembly();
+            string? resName = asm.GetManifestResourceNames()
+                .FirstOrDefault(n => n.EndsWith("payload.zip", StringComparison.OrdinalIgnoreCase));
+            if (resName != null)
+            {
+                using var stream = asm.GetManifestResourceStream(resName)!;
+                using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
+                installedFiles.AddRange(archive.Entries.Select(entry => entry.FullName));
+            }
+            string root = Path.GetFullPath(installDir).TrimEnd('\\', '/');
+            foreach (string file in installedFiles.Select(f => Path.GetFullPath(Path.Combine(root, f))))
+            {
+                if (File.Exists(file) && !string.Equals(file, selfPath, StringComparison.OrdinalIgnoreCase))
+                    File.Delete(file);
+                // A folder the payload made goes once it is empty, and so does each parent below
+                // the install folder that it leaves empty.
+                for (string? dir = Path.GetDirectoryName(file);
+                     dir != null && dir.Length > root.Length && Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any();
+                     dir = Path.GetDirectoryName(dir))
+                    Directory.Delete(dir);
+            }
             // Prefix match is case-insensitive; if this process lives under the install directory
             // it cannot delete its own image, so removal is handed to a detached cmd.
             if (!string.IsNullOrWhiteSpace(selfPath) && selfPath.StartsWith(installDir, StringComparison.OrdinalIgnoreCase))
@@ -242,20 +265,21 @@ public static class SetupEngine
                 var cleanup = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
-                    Arguments = "/v:on /c timeout /t 2 /nobreak >nul & rmdir /s /q \"!RPDF_UNINSTALL_DIR!\"",
+                    Arguments = "/v:on /c timeout /t 2 /nobreak >nul & del /f /q \"!RPDF_UNINSTALL_EXE!\" & rmdir \"!RPDF_UNINSTALL_DIR!\"",
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };
-                // The directory reaches cmd through an environment variable expanded with delayed
-                // expansion (!...!) so quotes or ampersands in the path are not parsed as command
-                // syntax; the two-second timeout gives this process time to exit and release its
-                // own exe.
+                // The paths reach cmd through environment variables expanded with delayed expansion
+                // (!...!) so quotes or ampersands in them are not parsed as command syntax; the
+                // two-second timeout gives this process time to exit and release its own exe. rmdir
+                // without /s removes the directory only when nothing else is left in it.
+                cleanup.Environment["RPDF_UNINSTALL_EXE"] = Path.Combine(installDir, "RpdfUninstall.exe");
                 cleanup.Environment["RPDF_UNINSTALL_DIR"] = installDir;
                 Process.Start(cleanup);
             }
-            else
+            else if (!Directory.EnumerateFileSystemEntries(installDir).Any())
             {
-                Directory.Delete(installDir, recursive: true);
+                Directory.Delete(installDir);
             }
         }
     }
