@@ -129,8 +129,7 @@ public static class SetupEngine
         Directory.CreateDirectory(installDir);
 
         var asm = System.Reflection.Assembly.GetExecutingAssembly();
-        string resName = asm.GetManifestResourceNames()
-            .FirstOrDefault(n => n.EndsWith("payload.zip", StringComparison.OrdinalIgnoreCase))
+        string resName = PayloadResourceName(asm)
             ?? throw new InvalidOperationException("安装包内未嵌入 payload.zip，请先通过 build.ps1 打包发布。");
 
         // Reopens the resource stream on every attempt, since a partly read stream from a failed
@@ -237,8 +236,7 @@ public static class SetupEngine
             string? selfPath = Environment.ProcessPath;
             var installedFiles = new List<string> { "RpdfUninstall.exe", "DefaultAppAssociations.xml" };
             var asm = System.Reflection.Assembly.GetExecutingAssembly();
-            string? resName = asm.GetManifestResourceNames()
-                .FirstOrDefault(n => n.EndsWith("payload.zip", StringComparison.OrdinalIgnoreCase));
+            string? resName = PayloadResourceName(asm);
             if (resName != null)
             {
                 using var stream = asm.GetManifestResourceStream(resName)!;
@@ -283,6 +281,10 @@ public static class SetupEngine
             }
         }
     }
+
+    private static string? PayloadResourceName(System.Reflection.Assembly asm) =>
+        asm.GetManifestResourceNames()
+            .FirstOrDefault(n => n.EndsWith("payload.zip", StringComparison.OrdinalIgnoreCase));
 
     private static void RetryIo(Action action)
     {

@@ -473,7 +473,7 @@ public static partial class PdfContentExtractor
                 // ── XObject invocation ────────────────────────────────────
                 case "Do":
                     if (operands.Count >= 1 && operands[^1] is PdfName xoName)
-                        InvokeXObject(xoName.Value, resources, gs.Ctm, ctx, gs);
+                        InvokeXObject(xoName.Value, resources, gs, ctx);
                     break;
             }
 
@@ -507,7 +507,7 @@ public static partial class PdfContentExtractor
             advancement += gs.CharSpace * text.Length * scale;
         // word spacing: added for each single-byte code 32, as in PDF spec 9.3.3
         if (!font.IsTwoByte)
-            advancement += gs.WordSpace * ps.RawBytes.Count(b => b == 32) * scale;
+            advancement += gs.WordSpace * ps.RawBytes.AsSpan().Count((byte)32) * scale;
 
 
         // Whitespace-only strings, non-breaking spaces included, produce no span but still move
@@ -617,7 +617,7 @@ public static partial class PdfContentExtractor
 
     // ─── XObject handling ─────────────────────────────────────────────────────
 
-    private static void InvokeXObject(string name, PdfDict resources, Matrix2D ctm, ExtractContext ctx, GraphicsState gs)
+    private static void InvokeXObject(string name, PdfDict resources, GraphicsState gs, ExtractContext ctx)
     {
         if (ctx.Doc.Resolve(resources.Get("XObject")) is not PdfDict xobjects)
             return;
@@ -635,14 +635,14 @@ public static partial class PdfContentExtractor
             try
             {
                 // Apply form Matrix before descending.
-                var innerCtm = ctm;
+                var innerCtm = gs.Ctm;
                 if (ctx.Doc.Resolve(xobj.Dict.Get("Matrix")) is PdfArray formMatrix && formMatrix.Count >= 6)
                 {
                     var fm = new Matrix2D(
                         formMatrix[0].AsDouble(), formMatrix[1].AsDouble(),
                         formMatrix[2].AsDouble(), formMatrix[3].AsDouble(),
                         formMatrix[4].AsDouble(), formMatrix[5].AsDouble());
-                    innerCtm = Matrix2D.Multiply(fm, ctm);
+                    innerCtm = Matrix2D.Multiply(fm, gs.Ctm);
                 }
 
                 // A form with no Resources of its own reuses the caller's resources.
@@ -659,7 +659,7 @@ public static partial class PdfContentExtractor
         }
 
         if (subtype == "Image")
-            ExtractImageXObject(xobj, ctm, ctx);
+            ExtractImageXObject(xobj, gs.Ctm, ctx);
     }
 
     private static void ExtractImageXObject(PdfStream stm, Matrix2D ctm, ExtractContext ctx)
