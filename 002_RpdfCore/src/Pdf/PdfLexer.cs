@@ -131,22 +131,20 @@ public sealed class PdfLexer
                 // Check for "num gen R"
                 int savePos = _pos;
                 SkipWhitespaceAndComments();
-                int weNum; 
-                var weToken = PeekWordToken(out weNum);
+                var genToken = PeekWordToken(out int genEnd);
                 // The generation must be a non-negative integer token.
-                if (TryParseInt(weToken, out long gv) && gv >= 0)
+                if (TryParseInt(genToken, out long gv) && gv >= 0)
                 {
-                    int savePos2 = _pos;
-                    _pos = weNum;
+                    int genStart = _pos;
+                    _pos = genEnd;
                     SkipWhitespaceAndComments();
-                    int rPos;
-                    var rTok = PeekWordToken(out rPos);
+                    var rTok = PeekWordToken(out int rPos);
                     if (rTok == "R")
                     {
                         _pos = rPos; // consume R
                         return new PdfRef((int)iv, (int)gv);
                     }
-                    _pos = savePos2;
+                    _pos = genStart;
                 }
                 _pos = savePos;
             }
@@ -223,12 +221,12 @@ public sealed class PdfLexer
             // With no "endstream" found, endIdx is the data length, so the body runs to the end of
             // the data.
             int end = Math.Max(0, endIdx - start);
-            var d2 = new byte[end];
-            Buffer.BlockCopy(_data, start, d2, 0, end);
+            var body = new byte[end];
+            Buffer.BlockCopy(_data, start, body, 0, end);
             _pos = endIdx;
             SkipWhitespaceAndComments();
             if (MatchKeywordAtCurrent("endstream")) _pos += 9;
-            return new PdfStream(dict, d2);
+            return new PdfStream(dict, body);
         }
         _pos = savePos;
         return dict;
