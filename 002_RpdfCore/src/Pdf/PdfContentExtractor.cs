@@ -8,7 +8,7 @@ namespace Rpdf.Core.Pdf;
 /// Executes PDF content-stream operators to collect text spans with accurate positions,
 /// vector line segments, and raster image XObjects.
 ///
-/// Key correctness guarantees vs. the previous XObject-parser approach:
+/// Key correctness guarantees:
 ///   • Ordering follows the actual painting order in the content stream (no Y-sort).
 ///   • CTM is tracked through q/Q/cm so image and form XObject positions are exact.
 ///   • Text matrix (Tm) is tracked through BT/ET/Tf/Td/Tm/T* so span X/Y is exact.
@@ -680,7 +680,7 @@ public static partial class PdfContentExtractor
         if (w < 4 || h < 4) return;  // too small (decoration glyph etc.)
 
         // Determine the last filter to know the final encoding
-        string? lastFilter = ctx.Doc.Resolve(stm.Dict.Get("Filter")) as PdfName is PdfName fn ? fn.Value : null;
+        string? lastFilter = ctx.Doc.Resolve(stm.Dict.Get("Filter")) is PdfName fn ? fn.Value : null;
         if (lastFilter is null && ctx.Doc.Resolve(stm.Dict.Get("Filter")) is PdfArray fArr && fArr.Count > 0)
             lastFilter = ctx.Doc.Resolve(fArr[^1]) is PdfName ln ? ln.Value : null;
 
@@ -697,11 +697,11 @@ public static partial class PdfContentExtractor
             return;
         }
 
-        // For FlateDecode (or no filter) — decode pixels and producte a PNG
+        // For FlateDecode (or no filter) — decode pixels and produce a PNG
         if (lastFilter is "FlateDecode" or "Fl" or null)
         {
             // Get color space info
-            string? csName = ctx.Doc.Resolve(stm.Dict.Get("ColorSpace")) as PdfName is PdfName csn ? csn.Value : null;
+            string? csName = ctx.Doc.Resolve(stm.Dict.Get("ColorSpace")) is PdfName csn ? csn.Value : null;
             int bpc = stm.Dict.GetInt("BitsPerComponent") ?? 8;
             if (bpc != 8)
                 return;  // only 8 bits per component are handled
@@ -733,7 +733,7 @@ public static partial class PdfContentExtractor
 
     // ─── PNG encoder ──────────────────────────────────────────────────────────
 
-    //  1 WritePngChunk 写入一个 PNG 数据块
+    // WritePngChunk 写入一个 PNG 数据块
     //  包含块长度 + 类型 + 数据 + CRC 校验
     private static void WritePngChunk(Stream s, ReadOnlySpan<byte> type, ReadOnlySpan<byte> data)
     {
@@ -757,7 +757,7 @@ public static partial class PdfContentExtractor
         s.Write(crcBuf);
     }
 
-    // 2 UpdateCrc32 CRC32 校验计算（逐字节）
+    // UpdateCrc32 CRC32 校验计算（逐字节）
     private static uint UpdateCrc32(uint crc, ReadOnlySpan<byte> bytes)
     {
 
@@ -781,12 +781,12 @@ public static partial class PdfContentExtractor
 
     private static uint RgbFromDoubles(double r, double g, double b)
     {
-        int ri = Math.Clamp((int)Math.Round(r * 255), 0, 255);
+        uint ri = (uint)Math.Clamp((int)Math.Round(r * 255), 0, 255);
         uint gi = (uint)Math.Clamp((int)Math.Round(g * 255), 0, 255);
         uint bi = (uint)Math.Clamp((int)Math.Round(b * 255), 0, 255);
         // Packs as 0xRRGGBB; each channel is clamped to 0–255 after rounding, so out-of-range
         // operands saturate.
-        return ((uint)(ri << 16)) | (gi << 8) | bi; 
+        return (ri << 16) | (gi << 8) | bi;
     }
 
     private static string NormalizeDisplayFontName(string baseFont)

@@ -83,7 +83,7 @@ public static class PdfFontDecoder
             int code = 0;
             foreach (PdfObject item in diffs.Items)
             {
-                object r = doc.Resolve(item);
+                var r = doc.Resolve(item);
                 if (r is PdfInt i)
                 {
                     code = (int)i.Value;

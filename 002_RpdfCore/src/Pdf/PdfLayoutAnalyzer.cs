@@ -15,8 +15,8 @@ public static class PdfLayoutAnalyzer
         options ??= new LayoutAnalysisOptions();
         var document = new EditableDocument
         {
-            Title = string.IsNullOrWhiteSpace(parser.Title) ? "PDF 文档" : parser.Title!,
-            Author = string.IsNullOrWhiteSpace(parser.Author) ? "Rpdf" : parser.Author!
+            Title = string.IsNullOrWhiteSpace(parser.Title) ? "PDF 文档" : parser.Title,
+            Author = string.IsNullOrWhiteSpace(parser.Author) ? "Rpdf" : parser.Author
         };
 
         var raw = new List<PageExtractResult>(parser.Pages.Count);

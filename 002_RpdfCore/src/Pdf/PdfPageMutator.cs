@@ -117,8 +117,7 @@ public static class PdfPageMutator
         foreach (var item in serializedQueue)
             sorted[item.id] = item.obj;
 
-        var bytes = WritePdfContainer(sorted, nextObjId, catalogId: 1, infoId: infoId);
-        return bytes;
+        return WritePdfContainer(sorted, nextObjId, catalogId: 1, infoId: infoId);
     }
 
     private static PdfObject CloneAndRemap(PdfObject obj, Func<PdfRef, int> mapRef, bool skipPageParent)
@@ -309,7 +308,7 @@ public static class PdfPageMutator
         s.WriteByte((byte)'/');
         foreach (var b in Encoding.UTF8.GetBytes(name))
         {
-            if (b is <= 0x20 or >= 0x7f || PdfLexer.IsDelimiter(b) || (char)b == '#')
+            if (b is <= 0x20 or >= 0x7f || PdfLexer.IsDelimiter(b) || b == '#')
             {
                 var bytes = Encoding.ASCII.GetBytes($"#{b:X2}");
                 s.Write(bytes, 0, bytes.Length);
