@@ -77,7 +77,7 @@ public static class PrintLayoutEngine
         var maxH = Math.Max(16.0, sheetHDip - marginDip * 2.0);
 
         // Any mode other than ActualSize scales to fit, up or down. Example: a 595×842 pt A4 page
-        // fitted to portrait A4 with 8 mm margins gives a scale of about 0.946.
+        // fitted to portrait A4 with 8 mm margins gives a scale of about 0.924.
         double scale = scaleMode == PrintScaleMode.ActualSize ? 1.0 : Math.Min(maxW / cw, maxH / ch);
         var drawW = cw * scale;
         var drawH = ch * scale;

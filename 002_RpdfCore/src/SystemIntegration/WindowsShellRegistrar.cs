@@ -186,15 +186,15 @@ public static partial class WindowsShellRegistrar
     }
 
     /// <summary>
-    /// Overwrites any existing file of the same name. The ProgId and ApplicationName inside must
-    /// match ProgId and the Capabilities ApplicationName.
+    /// Overwrites any existing file of the same name. The ApplicationName inside must match the
+    /// Capabilities ApplicationName.
     /// </summary>
     public static string WriteDefaultAppAssociationsXml(string directory)
     {
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, "DefaultAppAssociations.xml");
 
-        var xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<DefaultAssociations>\n  <Association Identifier=\".pdf\" ProgId=\"Rpdf.Document\" ApplicationName=\"Rpdf\" />\n</DefaultAssociations>";
+        var xml = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<DefaultAssociations>\n  <Association Identifier=\".pdf\" ProgId=\"{ProgId}\" ApplicationName=\"Rpdf\" />\n</DefaultAssociations>";
         File.WriteAllText(path, xml, Encoding.UTF8);
         return path;
     }
