@@ -9,7 +9,7 @@ $root = $PSScriptRoot
 $artifacts = Join-Path $root 'artifacts'
 $readerDir = Join-Path $artifacts 'Rpdf'
 $setupDir = Join-Path $artifacts 'setup'
-$payload = Join-Path $root '001_RpdfSetup/payload.zip'
+$payload = Join-Path $root 'RpdfSetup/payload.zip'
 
 function Invoke-Dotnet {
     dotnet @args
@@ -24,6 +24,6 @@ Remove-Item -Force $payload -ErrorAction SilentlyContinue
 Add-Type -AssemblyName System.IO.Compression.FileSystem
 [System.IO.Compression.ZipFile]::CreateFromDirectory($readerDir, $payload)
 
-Invoke-Dotnet publish (Join-Path $root '001_RpdfSetup/RpdfSetup.csproj') -c Release -r win-x64 --self-contained false `
+Invoke-Dotnet publish (Join-Path $root 'RpdfSetup/RpdfSetup.csproj') -c Release -r win-x64 --self-contained false `
     '-p:PublishSingleFile=true' '-p:IncludeNativeLibrariesForSelfExtract=true' -o $setupDir
 Write-Host "Setup: $(Join-Path $setupDir 'RpdfSetup.exe')"
