@@ -235,7 +235,8 @@ public static class PdfWriter
         descDict.Set("Type", new PdfName("FontDescriptor"));
         // A subset font's name needs a six-letter tag followed by +. The same tag is used for both
         // fonts, and they differ only by PostScript name.
-        descDict.Set("FontName", new PdfName("RPAAAA+" + font.FontPostScriptName));
+        var subsetFontName = "RPAAAA+" + font.FontPostScriptName;
+        descDict.Set("FontName", new PdfName(subsetFontName));
         descDict.Set("Flags", new PdfInt(32));
         descDict.Set("FontBBox", new PdfArray(new List<PdfObject>
         {
@@ -270,7 +271,7 @@ public static class PdfWriter
         var cidFontDict = new PdfDict();
         cidFontDict.Set("Type", new PdfName("Font"));
         cidFontDict.Set("Subtype", new PdfName("CIDFontType2"));
-        cidFontDict.Set("BaseFont", new PdfName("RPAAAA+" + font.FontPostScriptName));
+        cidFontDict.Set("BaseFont", new PdfName(subsetFontName));
         cidFontDict.Set("CIDSystemInfo", cidSysDict);
         cidFontDict.Set("FontDescriptor", new PdfRef(fontDescriptorId, 0));
         cidFontDict.Set("DW", new PdfInt(1000));
@@ -286,7 +287,7 @@ public static class PdfWriter
         var type0Dict = new PdfDict();
         type0Dict.Set("Type", new PdfName("Font"));
         type0Dict.Set("Subtype", new PdfName("Type0"));
-        type0Dict.Set("BaseFont", new PdfName("RPAAAA+" + font.FontPostScriptName));
+        type0Dict.Set("BaseFont", new PdfName(subsetFontName));
         type0Dict.Set("Encoding", new PdfName("Identity-H"));
         type0Dict.Set("DescendantFonts", new PdfArray(new List<PdfObject> { new PdfRef(descFontId, 0) }));
         type0Dict.Set("ToUnicode", new PdfRef(toUnicodeId, 0));
